@@ -1,0 +1,82 @@
+using System.Diagnostics.CodeAnalysis;
+
+namespace Verdict.RuleEngine.Connectors;
+
+/// <summary>Kimlik doğrulama biçimi.</summary>
+public enum ApiAuthType { None, ApiKey, Bearer, Basic, OAuth2 }
+
+/// <summary>Kimlik doğrulama ayarları; sırlar asla düz metin taşımaz — <see cref="Secret"/> ortam değişkeni ADIDIR.</summary>
+public sealed record ApiAuthConfig
+{
+    public ApiAuthType Type { get; init; } = ApiAuthType.None;
+    public string? HeaderName { get; init; }
+    public string? Secret { get; init; }
+    public string? ClientId { get; init; }
+    public string? ClientSecret { get; init; }
+    public string? TokenUrl { get; init; }
+    public string? Scope { get; init; }
+}
+
+/// <summary>Yeniden deneme politikası.</summary>
+public sealed record RetryPolicy(int Count, int BackoffMs);
+
+/// <summary>Devre kesici politikası.</summary>
+public sealed record CircuitBreakerPolicy(int Failures, int WindowSec, int OpenSec);
+
+/// <summary>Yanıt haritalama: çıktı adı ve JSON alan yolu.</summary>
+public sealed record ResponseMapping(string Output, string Path);
+
+/// <summary>HTTP durum kodu düğümü için bir hata eşlemesinin sonucu.</summary>
+public enum ErrorAction { Error, HitFalse, Flag }
+
+/// <summary>
+/// Every ErrorAction member needs an entry here with its JSON name. A member added without one is
+/// not mapped by this converter.
+/// </summary>
+public sealed class ErrorActionJsonConverter()
+    : Verdict.RuleEngine.Dsl.DslEnumJsonConverter<ErrorAction>(new System.Collections.Generic.Dictionary<ErrorAction, string>
+    {
+        [ErrorAction.Error] = "Error",
+        [ErrorAction.HitFalse] = "HitFalse",
+        [ErrorAction.Flag] = "Flag",
+    });
+
+/// <summary>Hata eşlemesi: durum kodu <see cref="WhenStatus"/> ile yoklamalı <see cref="WhenPath"/> eşleşince <see cref="Then"/> sonuç atanır.</summary>
+public sealed record ErrorMapping(ErrorAction Then, int? WhenStatus = null, string? WhenPath = null);
+
+/// <summary>
+/// API operasyonu: HTTP/REST.
+/// </summary>
+public sealed record ApiOperation : ConnectorOperation
+{
+    /// <summary>
+    /// Method is GET unless an initializer sets it.
+    /// </summary>
+    public ApiOperation() => Method = "GET";
+
+    public string Method { get; init; }
+    /// <summary>
+    /// With-expressions copy through this constructor, so any property added to this record must
+    /// also be assigned here or copies keep its default. The attribute tells the compiler that the
+    /// required PathTemplate is set here.
+    /// </summary>
+    [SetsRequiredMembers]
+    private ApiOperation(ApiOperation original) : base(original) { Method = original.Method; PathTemplate = original.PathTemplate; BodyTemplate = original.BodyTemplate; Auth = original.Auth; Headers = original.Headers; RetryPolicy = original.RetryPolicy; CircuitBreaker = original.CircuitBreaker; ResponseMap = original.ResponseMap; ErrorMap = original.ErrorMap; }
+    public required string PathTemplate { get; init; }
+    public string? BodyTemplate { get; init; }
+    public ApiAuthConfig? Auth { get; init; }
+    public IReadOnlyDictionary<string, string>? Headers { get; init; }
+    public RetryPolicy? RetryPolicy { get; init; }
+    public CircuitBreakerPolicy? CircuitBreaker { get; init; }
+    /// <summary>
+    /// Both lists default to empty rather than null.
+    /// </summary>
+    public IReadOnlyList<ResponseMapping> ResponseMap { get; init; } = [];
+    public IReadOnlyList<ErrorMapping> ErrorMap { get; init; } = [];
+
+    public override ConnectorKind OperationKind => ConnectorKind.Api;
+    /// <summary>
+    /// The declared Outputs are returned unchanged, and ResponseMap entries add nothing to them.
+    /// </summary>
+    public override IEnumerable<ConnectorOutput> EffectiveOutputs => Outputs;
+}
