@@ -1,5 +1,6 @@
 using System.Text.Encodings.Web;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using Verdict.RuleEngine.Dsl;
 
 namespace Verdict.RuleEngine.Abstractions;
@@ -132,4 +133,51 @@ public sealed record ContractSchemaDocument
         Version = schema.Version,
         Fields = [.. schema.Fields.Values.OrderBy(f => f.Path, StringComparer.Ordinal)],
     };
+}
+
+/// <summary>One typed input path of a contract, with the optional limits input validation enforces.</summary>
+public sealed record ContractField(
+    string Path, FieldType Type, bool Required = true,
+    [property: JsonPropertyName("allowedValues")] string[]? Enum = null,
+    int? MaxLength = null)
+{
+    /// <summary>
+    /// A field that is not required may also be null; the two flags are one rule.
+    /// </summary>
+    [JsonIgnore]
+    public bool Nullable => !Required;
+
+    /// <summary>
+    /// The name used in the JSON; Enum keeps the constructor's parameter name.
+    /// </summary>
+    [JsonIgnore]
+    public string[]? AllowedValues => Enum;
+
+    /// <summary>
+    /// Compares the allowed values by content (ordinal, in order), because an array compares by
+    /// reference and a contract read back from JSON would otherwise never equal its source.
+    /// </summary>
+    public bool Equals(ContractField? other) =>
+        other is not null
+        && string.Equals(Path, other.Path, StringComparison.Ordinal)
+        && Type == other.Type
+        && Required == other.Required
+        && MaxLength == other.MaxLength
+        && (Enum is null
+            ? other.Enum is null
+            : other.Enum is not null && Enum.AsSpan().SequenceEqual(other.Enum, StringComparer.Ordinal));
+
+    public override int GetHashCode()
+    {
+        var hash = new HashCode();
+        hash.Add(Path, StringComparer.Ordinal);
+        hash.Add(Type);
+        hash.Add(Required);
+        hash.Add(MaxLength);
+        hash.Add(Enum?.Length ?? -1);
+        if (Enum is not null)
+            foreach (var value in Enum)
+                hash.Add(value, StringComparer.Ordinal);
+        return hash.ToHashCode();
+    }
 }

@@ -8,7 +8,7 @@ namespace Verdict.RuleEngine.Abstractions;
 /// <summary>
 /// A persisted ruleset version. The <see cref="Document"/> is frozen the moment
 /// the record leaves <see cref="RulesetState.Draft"/>; <see cref="DocumentHash"/>
-/// is the integrity proof — recompute it with <see cref="RulesetDocumentSerializer.ComputeHash"/>
+/// is the integrity proof — recompute it with <see cref="DocumentHasher.ComputeHash"/>
 /// to verify the stored document has not been tampered with.
 /// </summary>
 public sealed record RulesetVersionRecord

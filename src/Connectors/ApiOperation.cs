@@ -2,9 +2,6 @@ using System.Diagnostics.CodeAnalysis;
 
 namespace Verdict.RuleEngine.Connectors;
 
-/// <summary>Kimlik doğrulama biçimi.</summary>
-public enum ApiAuthType { None, ApiKey, Bearer, Basic, OAuth2 }
-
 /// <summary>Kimlik doğrulama ayarları; sırlar asla düz metin taşımaz — <see cref="Secret"/> ortam değişkeni ADIDIR.</summary>
 public sealed record ApiAuthConfig
 {
@@ -25,9 +22,6 @@ public sealed record CircuitBreakerPolicy(int Failures, int WindowSec, int OpenS
 
 /// <summary>Yanıt haritalama: çıktı adı ve JSON alan yolu.</summary>
 public sealed record ResponseMapping(string Output, string Path);
-
-/// <summary>HTTP durum kodu düğümü için bir hata eşlemesinin sonucu.</summary>
-public enum ErrorAction { Error, HitFalse, Flag }
 
 /// <summary>
 /// Every ErrorAction member needs an entry here with its JSON name. A member added without one is

@@ -68,3 +68,51 @@ public interface ISecretResolver
     /// </summary>
     ValueTask<string> ResolveAsync(string name, CancellationToken ct);
 }
+
+/// <summary>
+/// A stored connector response, keyed by reference, operation and parameter hash so a run can
+/// be replayed without calling the real system.
+/// </summary>
+public sealed record RecordedExchange(ConnectorRef ConnectorRef, string Operation, string ParamHash, ConnectorResult Result);
+
+/// <summary>
+/// Outcome of one connector call. Failures are returned rather than thrown, so the node's
+/// OnErrorBehavior decides what happens next.
+/// </summary>
+public sealed record ConnectorResult
+{
+    public required bool Success { get; init; }
+    public required JsonObject Outputs { get; init; }
+
+    /// <summary>Short status word for the trace: "ok", "error", "timeout", ...</summary>
+    public required string Status { get; init; }
+
+    /// <summary>Includes the connector's own internal retries, so the trace shows the real count.</summary>
+    public int Attempts { get; init; } = 1;
+
+    public string? Error { get; init; }
+
+    /// <summary>Lets a successful call still ask for manual review.</summary>
+    public bool ForceFlag { get; init; }
+}
+
+/// <summary>
+/// Identifies the calling run and node, so a connector can pick its behavior by mode and tag what
+/// it logs or records.
+/// </summary>
+public sealed record ConnectorInvocationContext(
+    ExecutionMode Mode,
+    string RulesetId,
+    int Version,
+    string NodeId,
+    string? CorrelationId,
+    TimeSpan Timeout);
+
+/// <summary>
+/// A connector that cannot be resolved or called; the executor turns it into the node's error
+/// flow instead of aborting the run.
+/// </summary>
+public sealed class ConnectorException : Exception
+{
+    public ConnectorException(string message) : base(message) { }
+}

@@ -51,3 +51,24 @@ public readonly record struct ContractRef(string Id, int Version)
 
     public override string ToString() => VersionedRef.Format(Id, Version);
 }
+
+/// <summary>A connector reference: <c>{id}@v{version}</c>.</summary>
+public readonly record struct ConnectorRef(string Id, int Version)
+{
+    public static ConnectorRef Parse(string text) => TryParse(text, out var r)
+        ? r
+        : throw new FormatException($"'{text}' is not a valid connector reference (expected '{{id}}@v{{version}}').");
+
+    public static bool TryParse(string text, out ConnectorRef result)
+    {
+        if (VersionedRef.TryParse(text, out var id, out var version))
+        {
+            result = new ConnectorRef(id, version);
+            return true;
+        }
+        result = default;
+        return false;
+    }
+
+    public override string ToString() => VersionedRef.Format(Id, Version);
+}

@@ -10,5 +10,5 @@ public interface ISubRulesetResolver
     /// <summary>
     /// The mode is passed so resolution can differ between Production and Sandbox.
     /// </summary>
-    Task<RulesetVersionRecord> ResolveAsync(RulesetRef @ref, ExecutionMode mode, CancellationToken ct);
+    Task<RulesetVersionRecord?> ResolveAsync(RulesetRef @ref, ExecutionMode mode, CancellationToken ct);
 }

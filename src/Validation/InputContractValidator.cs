@@ -109,3 +109,25 @@ public sealed class ValidationContext
     public IReadOnlyDictionary<ContractRef, ContractSchema> Contracts { get; init; } =
         new Dictionary<ContractRef, ContractSchema>();
 }
+
+/// <summary>One problem with runtime input; Path names the contract field so a caller can point at it.</summary>
+public sealed record InputValidationFinding(string Code, string Path, string Message);
+
+/// <summary>
+/// Thrown before any rule runs when input does not satisfy its contract, carrying every finding
+/// so the caller can fix all of them at once.
+/// </summary>
+public sealed class InputValidationException : Exception
+{
+    public InputValidationException(string contractRef, IReadOnlyList<InputValidationFinding> findings)
+        : base($"Input does not satisfy contract {contractRef}: "
+               + string.Join("; ", findings.Select(static f => $"{f.Path}: {f.Message}")))
+    {
+        ContractRef = contractRef;
+        Findings = findings;
+    }
+
+    public string ContractRef { get; }
+
+    public IReadOnlyList<InputValidationFinding> Findings { get; }
+}

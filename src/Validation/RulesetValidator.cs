@@ -186,7 +186,7 @@ public sealed class RulesetValidator
         public TypeResolution Resolve(string path)
         {
             if (string.IsNullOrEmpty(path))
-                return TypeResolution.Fail(DiagnosticCodes.RS020, "Empty field path.");
+                return TypeResolution.Fail(ValidationCodes.UnknownField, "Empty field path.");
 
             var dot = path.IndexOf('.', StringComparison.Ordinal);
             var head = dot < 0 ? path : path[..dot];
@@ -194,12 +194,12 @@ public sealed class RulesetValidator
             if (string.Equals(head, "vars", StringComparison.Ordinal))
             {
                 if (dot < 0)
-                    return TypeResolution.Fail(DiagnosticCodes.RS020, "'vars' must be followed by a variable name.");
+                    return TypeResolution.Fail(ValidationCodes.UnknownField, "'vars' must be followed by a variable name.");
                 var rest = path[(dot + 1)..];
                 // Only the first segment names the variable. For "vars.a.b" this checks "a".
                 var varName = rest.Split('.')[0];
                 if (!_state.Vars.Contains(varName))
-                    return TypeResolution.Fail(DiagnosticCodes.RS020,
+                    return TypeResolution.Fail(ValidationCodes.UnknownField,
                         $"Variable '{varName}' is not defined on every path reaching this node.");
                 // The static type is returned only for the bare variable. A read such as vars.x.y
                 // resolves to unknown, because only the top level of a variable is typed.
@@ -220,7 +220,7 @@ public sealed class RulesetValidator
                 // be a declared output.
                 if (dot < 0)
                     return TypeResolution.Ok(StaticType.Known(RuleValueType.Object)); // whole connector output
-                return TypeResolution.Fail(DiagnosticCodes.RS047,
+                return TypeResolution.Fail(ValidationCodes.UnknownOutputField,
                     $"'{path}' is not a declared output of '{head}'.");
             }
 
@@ -241,7 +241,7 @@ public sealed class RulesetValidator
             if (_contract.Fields.Keys.Any(k => k.StartsWith(path + ".", StringComparison.Ordinal)))
                 return TypeResolution.Ok(StaticType.Known(RuleValueType.Object));
 
-            return TypeResolution.Fail(DiagnosticCodes.RS020,
+            return TypeResolution.Fail(ValidationCodes.UnknownField,
                 $"Field '{path}' does not exist in contract {_contract.Ref}.");
         }
     }
@@ -273,7 +273,7 @@ public sealed class RulesetValidator
             var analysis = GraphAnalyzer.Analyze(_doc, _findings);
 
             if (!_ctx.ReferentialChecks)
-                Add(DiagnosticCodes.RS900, ValidationSeverity.Warning, null,
+                Add(ValidationCodes.ReferentialChecksSkipped, ValidationSeverity.Warning, null,
                     "Connector and sub-ruleset referential checks were skipped; use ValidateAsync for a full validation.");
 
             CollectVariableReferences();
@@ -298,17 +298,17 @@ public sealed class RulesetValidator
         private void CheckShape()
         {
             if (string.IsNullOrWhiteSpace(_doc.RulesetId))
-                Add(DiagnosticCodes.RS001, ValidationSeverity.Error, null, "rulesetId must not be empty.");
+                Add(ValidationCodes.InvalidShape, ValidationSeverity.Error, null, "rulesetId must not be empty.");
             if (string.IsNullOrWhiteSpace(_doc.Name))
-                Add(DiagnosticCodes.RS001, ValidationSeverity.Error, null, "name must not be empty.");
+                Add(ValidationCodes.InvalidShape, ValidationSeverity.Error, null, "name must not be empty.");
             if (!ContractRef.TryParse(_doc.ContractVersion, out var cref))
-                Add(DiagnosticCodes.RS001, ValidationSeverity.Error, null,
+                Add(ValidationCodes.InvalidShape, ValidationSeverity.Error, null,
                     $"contractVersion '{_doc.ContractVersion}' is not of the form id@vN.");
             else if (cref != _contract.Ref)
-                Add(DiagnosticCodes.RS001, ValidationSeverity.Error, null,
+                Add(ValidationCodes.InvalidShape, ValidationSeverity.Error, null,
                     $"Document references contract {cref} but is being validated against {_contract.Ref}.");
             if (_doc.Nodes.Count == 0)
-                Add(DiagnosticCodes.RS001, ValidationSeverity.Error, null, "nodes must not be empty.");
+                Add(ValidationCodes.InvalidShape, ValidationSeverity.Error, null, "nodes must not be empty.");
         }
 
         private void FlowAnalysis(GraphAnalysis analysis)
@@ -372,7 +372,7 @@ public sealed class RulesetValidator
                     // An unknown type is let through. Only a type known to be something other than
                     // bool is an error.
                     if (t.IsKnown && t.Type.GetValueOrDefault() != RuleValueType.Bool)
-                        Add(DiagnosticCodes.RS036, ValidationSeverity.Error, c.Id,
+                        Add(ValidationCodes.ConditionNotBoolean, ValidationSeverity.Error, c.Id,
                             $"condition.expr evaluates to {t.Describe()} but must be bool.");
                     break;
                 }
@@ -382,17 +382,17 @@ public sealed class RulesetValidator
                     var ft = _owner._typeChecker.Check(new FieldOperand(s.Field), scope, s.Id, _findings);
                     // Only object and array are rejected. An unknown field type passes.
                     if (ft.IsKnown && ft.Type is RuleValueType.Array or RuleValueType.Object)
-                        Add(DiagnosticCodes.RS038, ValidationSeverity.Error, s.Id,
+                        Add(ValidationCodes.SwitchFieldNotScalar, ValidationSeverity.Error, s.Id,
                             $"switch.field '{s.Field}' is {ft.Describe()}; a scalar is required.");
                     if (s.Cases.Count == 0)
-                        Add(DiagnosticCodes.RS071, ValidationSeverity.Warning, s.Id,
+                        Add(ValidationCodes.UnreachableSwitchCase, ValidationSeverity.Warning, s.Id,
                             "switch has no cases; only default is reachable.");
                     // Case keys are checked only when the field declares an allowed-value list. A
                     // key outside the list is a warning, not an error.
                     if (ft.AllowedValues is not null)
                         foreach (var key in s.Cases.Keys)
                             if (Array.IndexOf(ft.AllowedValues, key) < 0)
-                                Add(DiagnosticCodes.RS071, ValidationSeverity.Warning, s.Id,
+                                Add(ValidationCodes.UnreachableSwitchCase, ValidationSeverity.Warning, s.Id,
                                     $"Case '{key}' can never match: '{s.Field}' only allows {string.Join(", ", ft.AllowedValues)}.");
                     break;
                 }
@@ -401,7 +401,7 @@ public sealed class RulesetValidator
                 {
                     var vt = _owner._typeChecker.Check(sv.Expr, scope, sv.Id, _findings);
                     if (string.IsNullOrWhiteSpace(sv.Name) || sv.Name.Contains('.', StringComparison.Ordinal))
-                        Add(DiagnosticCodes.RS001, ValidationSeverity.Error, sv.Id,
+                        Add(ValidationCodes.InvalidShape, ValidationSeverity.Error, sv.Id,
                             "setVariable.name must be a non-empty identifier without dots.");
                     // Shadowing is checked even for an invalid name. CheckShadowing itself ignores
                     // empty names.
@@ -417,12 +417,12 @@ public sealed class RulesetValidator
                 {
                     var dt = _owner._typeChecker.Check(sn.Delta, scope, sn.Id, _findings);
                     if (dt.IsKnown && dt.Type.GetValueOrDefault() != RuleValueType.Number)
-                        Add(DiagnosticCodes.RS037, ValidationSeverity.Error, sn.Id,
+                        Add(ValidationCodes.ScoreDeltaNotNumeric, ValidationSeverity.Error, sn.Id,
                             $"score.delta evaluates to {dt.Describe()} but must be number.");
                     // Accumulators are read through the scope directly ("accumulators" root),
                     // not shadowed as flow state.
                     if (string.IsNullOrWhiteSpace(sn.Accumulator))
-                        Add(DiagnosticCodes.RS001, ValidationSeverity.Error, sn.Id,
+                        Add(ValidationCodes.InvalidShape, ValidationSeverity.Error, sn.Id,
                             "score.accumulator must not be empty.");
                     break;
                 }
@@ -437,7 +437,7 @@ public sealed class RulesetValidator
 
                 case RouteHintNode rh:
                     if (string.IsNullOrWhiteSpace(rh.Hint))
-                        Add(DiagnosticCodes.RS001, ValidationSeverity.Error, rh.Id,
+                        Add(ValidationCodes.InvalidShape, ValidationSeverity.Error, rh.Id,
                             "routeHint.hint must not be empty.");
                     break;
 
@@ -446,10 +446,10 @@ public sealed class RulesetValidator
                     // hard is only meaningful on Fail outcomes. Elsewhere it draws a warning, not
                     // an error.
                     if (on.Hard && on.Outcome != OutcomeKind.Fail)
-                        Add(DiagnosticCodes.RS072, ValidationSeverity.Warning, on.Id,
+                        Add(ValidationCodes.HardOnNonFail, ValidationSeverity.Warning, on.Id,
                             $"hard=true has no effect on a {OutcomeKindJsonConverter.Instance.ToToken(on.Outcome)} outcome.");
                     if (string.IsNullOrWhiteSpace(on.ReasonCode))
-                        Add(DiagnosticCodes.RS001, ValidationSeverity.Error, on.Id,
+                        Add(ValidationCodes.InvalidShape, ValidationSeverity.Error, on.Id,
                             "outcome.reasonCode must not be empty.");
                     CheckTemplate(on.ReasonText, on.Id, scope);
                     break;
@@ -463,14 +463,14 @@ public sealed class RulesetValidator
         {
             CheckShadowing(cc.OutputAs, cc.Id, "outputAs");
             if (string.IsNullOrWhiteSpace(cc.OutputAs) || cc.OutputAs.Contains('.', StringComparison.Ordinal))
-                Add(DiagnosticCodes.RS001, ValidationSeverity.Error, cc.Id,
+                Add(ValidationCodes.InvalidShape, ValidationSeverity.Error, cc.Id,
                     "connectorCheck.outputAs must be a non-empty identifier without dots.");
             if (cc.OnError is not null && cc.OnErrorBehavior is OnErrorBehavior.PassWithWarning)
-                Add(DiagnosticCodes.RS074, ValidationSeverity.Warning, cc.Id,
+                Add(ValidationCodes.OnErrorUnused, ValidationSeverity.Warning, cc.Id,
                     "onError is never taken when onErrorBehavior is PassWithWarning.");
             // A null timeout passes. Only a value given as zero or negative is rejected.
             if (cc.TimeoutMs is <= 0)
-                Add(DiagnosticCodes.RS001, ValidationSeverity.Error, cc.Id, "timeoutMs must be positive.");
+                Add(ValidationCodes.InvalidShape, ValidationSeverity.Error, cc.Id, "timeoutMs must be positive.");
 
             var inputTypes = new Dictionary<string, StaticType>(StringComparer.Ordinal);
             // Inputs are type-checked before the ref is resolved, so expression errors are
@@ -480,7 +480,7 @@ public sealed class RulesetValidator
 
             if (!ConnectorRef.TryParse(cc.ConnectorRef, out var ref_))
             {
-                Add(DiagnosticCodes.RS040, ValidationSeverity.Error, cc.Id,
+                Add(ValidationCodes.ConnectorRefUnparsable, ValidationSeverity.Error, cc.Id,
                     $"connectorRef '{cc.ConnectorRef}' is not of the form id@vN.");
                 // On any failure to resolve the operation, the output becomes an open root. Later
                 // reads of it yield unknown rather than a cascade of RS047 errors.
@@ -494,7 +494,7 @@ public sealed class RulesetValidator
             }
             if (!_ctx.Connectors.TryGetValue(ref_, out var rec))
             {
-                Add(DiagnosticCodes.RS041, ValidationSeverity.Error, cc.Id,
+                Add(ValidationCodes.ConnectorNotFound, ValidationSeverity.Error, cc.Id,
                     $"Connector {ref_} does not exist.");
                 exit.OpenRoots.Add(cc.OutputAs);
                 return;
@@ -504,17 +504,17 @@ public sealed class RulesetValidator
             if (rec.State != RulesetState.Published)
             {
                 if (rec.State == RulesetState.Deprecated)
-                    Add(DiagnosticCodes.RS078, ValidationSeverity.Warning, cc.Id,
+                    Add(ValidationCodes.DeprecatedReference, ValidationSeverity.Warning, cc.Id,
                         $"Connector {ref_} is deprecated.");
                 else
-                    Add(DiagnosticCodes.RS042, ValidationSeverity.Error, cc.Id,
+                    Add(ValidationCodes.ConnectorNotPublished, ValidationSeverity.Error, cc.Id,
                         $"Connector {ref_} is {rec.State}, not Published.");
             }
 
             var op = rec.Definition.FindOperation(cc.Operation);
             if (op is null)
             {
-                Add(DiagnosticCodes.RS043, ValidationSeverity.Error, cc.Id,
+                Add(ValidationCodes.ConnectorOperationNotFound, ValidationSeverity.Error, cc.Id,
                     $"Connector {ref_} has no operation '{cc.Operation}' (available: {string.Join(", ", rec.Definition.Operations.Select(o => o.Name))}).");
                 exit.OpenRoots.Add(cc.OutputAs);
                 return;
@@ -525,20 +525,20 @@ public sealed class RulesetValidator
                 if (!inputTypes.TryGetValue(p.Name, out var t))
                 {
                     if (p.Required)
-                        Add(DiagnosticCodes.RS044, ValidationSeverity.Error, cc.Id,
+                        Add(ValidationCodes.ConnectorParameterMissing, ValidationSeverity.Error, cc.Id,
                             $"Required parameter '{p.Name}' of {ref_}/{op.Name} is not mapped.");
                     continue;
                 }
                 if (!TypeChecker.IsAssignable(t, p.Type))
-                    Add(DiagnosticCodes.RS045, ValidationSeverity.Error, cc.Id,
+                    Add(ValidationCodes.ConnectorParameterType, ValidationSeverity.Error, cc.Id,
                         $"Parameter '{p.Name}' of {ref_}/{op.Name} expects {p.Type.ToToken()} but the mapped expression is {t.Describe()}.");
                 else if (p.Required && t.Nullable && t.IsKnown)
-                    Add(DiagnosticCodes.RS073, ValidationSeverity.Warning, cc.Id,
+                    Add(ValidationCodes.CoercibleComparison, ValidationSeverity.Warning, cc.Id,
                         $"Required parameter '{p.Name}' of {ref_}/{op.Name} is mapped from a nullable value.");
             }
             foreach (var name in cc.InputMap.Keys)
                 if (op.FindParameter(name) is null)
-                    Add(DiagnosticCodes.RS046, ValidationSeverity.Error, cc.Id,
+                    Add(ValidationCodes.ConnectorParameterUnknown, ValidationSeverity.Error, cc.Id,
                         $"inputMap maps '{name}' but {ref_}/{op.Name} declares no such parameter.");
 
             // Only with a resolved operation does the output become a closed root. Reads of
@@ -564,7 +564,7 @@ public sealed class RulesetValidator
         {
             CheckShadowing(sr.OutputAs, sr.Id, "outputAs");
             if (string.IsNullOrWhiteSpace(sr.OutputAs) || sr.OutputAs.Contains('.', StringComparison.Ordinal))
-                Add(DiagnosticCodes.RS001, ValidationSeverity.Error, sr.Id,
+                Add(ValidationCodes.InvalidShape, ValidationSeverity.Error, sr.Id,
                     "subRuleset.outputAs must be a non-empty identifier without dots.");
 
             var inputTypes = new Dictionary<string, StaticType>(StringComparer.Ordinal);
@@ -580,7 +580,7 @@ public sealed class RulesetValidator
 
             if (!RulesetRef.TryParse(sr.RulesetRef, out var ref_))
             {
-                Add(DiagnosticCodes.RS050, ValidationSeverity.Error, sr.Id,
+                Add(ValidationCodes.SubRulesetRefUnparsable, ValidationSeverity.Error, sr.Id,
                     $"rulesetRef '{sr.RulesetRef}' is not of the form id@vN.");
                 return;
             }
@@ -588,7 +588,7 @@ public sealed class RulesetValidator
             // CheckComposition skips this case, so it is reported once.
             if (ref_.Id == _doc.RulesetId)
             {
-                Add(DiagnosticCodes.RS054, ValidationSeverity.Error, sr.Id,
+                Add(ValidationCodes.SubRulesetRecursion, ValidationSeverity.Error, sr.Id,
                     $"Ruleset '{_doc.RulesetId}' references itself.");
                 return;
             }
@@ -597,17 +597,17 @@ public sealed class RulesetValidator
 
             if (!_ctx.SubRulesets.TryGetValue(ref_, out var rec))
             {
-                Add(DiagnosticCodes.RS051, ValidationSeverity.Error, sr.Id,
+                Add(ValidationCodes.SubRulesetNotFound, ValidationSeverity.Error, sr.Id,
                     $"Sub-ruleset {ref_} does not exist.");
                 return;
             }
             if (rec.State != RulesetState.Published)
             {
                 if (rec.State == RulesetState.Deprecated)
-                    Add(DiagnosticCodes.RS078, ValidationSeverity.Warning, sr.Id,
+                    Add(ValidationCodes.DeprecatedReference, ValidationSeverity.Warning, sr.Id,
                         $"Sub-ruleset {ref_} is deprecated.");
                 else
-                    Add(DiagnosticCodes.RS052, ValidationSeverity.Error, sr.Id,
+                    Add(ValidationCodes.SubRulesetNotPublished, ValidationSeverity.Error, sr.Id,
                         $"Sub-ruleset {ref_} is {rec.State}, not Published.");
             }
 
@@ -631,10 +631,10 @@ public sealed class RulesetValidator
                         foreach (var f in subContract.Match(input))
                         {
                             if (!_contract.TryGetField(f.Path, out var mine))
-                                Add(DiagnosticCodes.RS055, ValidationSeverity.Error, sr.Id,
+                                Add(ValidationCodes.SubRulesetInputType, ValidationSeverity.Error, sr.Id,
                                     $"Sub-ruleset {ref_} requires input '{f.Path}' which contract {_contract.Ref} does not define; add an inputMap.");
                             else if (mine.Type != f.Type)
-                                Add(DiagnosticCodes.RS055, ValidationSeverity.Error, sr.Id,
+                                Add(ValidationCodes.SubRulesetInputType, ValidationSeverity.Error, sr.Id,
                                     $"Sub-ruleset {ref_} input '{f.Path}' is {f.Type.ToToken()} in {subCref} but {mine.Type.ToToken()} in {_contract.Ref}.");
                         }
                 return;
@@ -646,10 +646,10 @@ public sealed class RulesetValidator
             foreach (var (path, t) in inputTypes)
             {
                 if (!subContract.TryGetField(path, out var f))
-                    Add(DiagnosticCodes.RS055, ValidationSeverity.Error, sr.Id,
+                    Add(ValidationCodes.SubRulesetInputType, ValidationSeverity.Error, sr.Id,
                         $"inputMap targets '{path}' which does not exist in contract {subContract.Ref} of {ref_}.");
                 else if (!TypeChecker.IsAssignable(t, f.Type))
-                    Add(DiagnosticCodes.RS055, ValidationSeverity.Error, sr.Id,
+                    Add(ValidationCodes.SubRulesetInputType, ValidationSeverity.Error, sr.Id,
                         $"inputMap '{path}' expects {f.Type.ToToken()} but the mapped expression is {t.Describe()}.");
             }
             if (startNode is not null)
@@ -660,7 +660,7 @@ public sealed class RulesetValidator
                         // also exempt.
                         if (!f.Nullable && !string.Equals(f.Path, "referenceId", StringComparison.Ordinal)
                             && !inputTypes.ContainsKey(f.Path))
-                            Add(DiagnosticCodes.RS055, ValidationSeverity.Error, sr.Id,
+                            Add(ValidationCodes.SubRulesetInputType, ValidationSeverity.Error, sr.Id,
                                 $"Sub-ruleset {ref_} requires input '{f.Path}' which inputMap does not provide.");
                     }
         }
@@ -671,7 +671,7 @@ public sealed class RulesetValidator
             // "accumulators" and "vars" are reserved roots of the scope.
             if (name is "vars" or "accumulators" ||
                 _contract.Fields.Keys.Any(k => k.StartsWith(name + ".", StringComparison.Ordinal) || k == name))
-                Add(DiagnosticCodes.RS075, ValidationSeverity.Warning, nodeId,
+                Add(ValidationCodes.ScopeShadowing, ValidationSeverity.Warning, nodeId,
                     $"{what} '{name}' shadows a contract root or reserved prefix; fields under it become unreachable.");
         }
 
@@ -684,7 +684,7 @@ public sealed class RulesetValidator
                 try { expr = TemplateExpressionParser.Parse(ph); }
                 catch (FormatException e)
                 {
-                    Add(DiagnosticCodes.RS076, ValidationSeverity.Warning, nodeId,
+                    Add(ValidationCodes.TemplatePlaceholderInvalid, ValidationSeverity.Warning, nodeId,
                         $"reasonText placeholder '{{{ph}}}' cannot be parsed: {e.Message}");
                     continue;
                 }
@@ -693,7 +693,7 @@ public sealed class RulesetValidator
                 var inner = new List<ValidationFinding>();
                 _owner._typeChecker.Check(expr, scope, nodeId, inner);
                 foreach (var f in inner)
-                    Add(DiagnosticCodes.RS076, ValidationSeverity.Warning, nodeId,
+                    Add(ValidationCodes.TemplatePlaceholderInvalid, ValidationSeverity.Warning, nodeId,
                         $"reasonText placeholder '{{{ph}}}': {f.Message}");
             }
         }
@@ -724,13 +724,13 @@ public sealed class RulesetValidator
                 // Blank entries and patterns that match nothing are errors. Coverage of used
                 // fields is only a warning.
                 if (string.IsNullOrWhiteSpace(input) || !_contract.Match(input).Any())
-                    Add(DiagnosticCodes.RS021, ValidationSeverity.Error, start.Id,
+                    Add(ValidationCodes.UnknownStartInput, ValidationSeverity.Error, start.Id,
                         $"start.inputs entry '{input}' matches no field of contract {_contract.Ref}.");
             }
             // Ordinal ordering makes the order of warnings stable from run to run.
             foreach (var used in _usedContractFields.OrderBy(x => x, StringComparer.Ordinal))
                 if (!ContractSchema.IsCovered(used, start.Inputs))
-                    Add(DiagnosticCodes.RS079, ValidationSeverity.Warning, start.Id,
+                    Add(ValidationCodes.FieldNotDeclaredAsInput, ValidationSeverity.Warning, start.Id,
                         $"Field '{used}' is used but not declared in start.inputs.");
         }
 
@@ -799,7 +799,7 @@ public sealed class RulesetValidator
         {
             foreach (var sv in _doc.Nodes.OfType<SetVariableNode>())
                 if (!_referencedVars.Contains(sv.Name))
-                    Add(DiagnosticCodes.RS070, ValidationSeverity.Warning, sv.Id,
+                    Add(ValidationCodes.UnusedVariable, ValidationSeverity.Warning, sv.Id,
                         $"Variable '{sv.Name}' is set but never used.");
         }
 
@@ -819,7 +819,7 @@ public sealed class RulesetValidator
                 if (stack.Contains(ref_.Id, StringComparer.Ordinal))
                 {
                     if (ref_.Id != doc.RulesetId)
-                        Add(DiagnosticCodes.RS054, ValidationSeverity.Error, nodeId,
+                        Add(ValidationCodes.SubRulesetRecursion, ValidationSeverity.Error, nodeId,
                             $"Recursive composition: {string.Join(" → ", stack)} → {ref_.Id}.");
                     continue;
                 }
@@ -827,7 +827,7 @@ public sealed class RulesetValidator
                 // level-2 document reaches depth 3 and is an error.
                 if (level + 1 > _owner._options.MaxSubRulesetDepth)
                 {
-                    Add(DiagnosticCodes.RS053, ValidationSeverity.Error, nodeId,
+                    Add(ValidationCodes.SubRulesetDepthExceeded, ValidationSeverity.Error, nodeId,
                         $"Composition depth {level + 1} exceeds MaxSubRulesetDepth={_owner._options.MaxSubRulesetDepth} via {string.Join(" → ", stack)} → {ref_.Id}.");
                     continue;
                 }

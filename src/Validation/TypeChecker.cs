@@ -283,7 +283,7 @@ public sealed class TypeChecker
 
         // Only equality and inequality count as non-ordering; every other comparison operator is
         // treated as ordering and rejects bool, array and object operands.
-        var ordering = op.Op is not (ExpressionOperator.Equal or ExpressionOperator.NotEqual);
+        var ordering = op.Op is not (ExpressionOperator.Eq or ExpressionOperator.Ne);
 
         // Date-vs-string comparisons are allowed (RuleValue parses on demand) but warned on:
         // it defers a type error to runtime. The pair is checked as a unit.

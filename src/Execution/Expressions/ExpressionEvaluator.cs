@@ -306,12 +306,12 @@ public sealed class ExpressionEvaluator
         // 3VL: a null operand makes equality false and ordered comparison unknown (also false).
         if (l.IsNull || r.IsNull)
         {
-            // This also applies to NotEq, so a null compared with '!=' to anything is false, not
+            // This also applies to Ne, so a null compared with '!=' to anything is false, not
             // true.
             return false;
         }
 
-        if (op is ExpressionOperator.Eq or ExpressionOperator.NotEq)
+        if (op is ExpressionOperator.Eq or ExpressionOperator.Ne)
         {
             var equal = ValuesEqual(l, r, OperatorInfo.Get(op).Token);
             return op == ExpressionOperator.Eq ? equal : !equal;
