@@ -1,4 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
+using System.Text.Json.Serialization;
 
 namespace Verdict.RuleEngine.Connectors;
 
@@ -68,9 +69,11 @@ public sealed record ApiOperation : ConnectorOperation
     public IReadOnlyList<ResponseMapping> ResponseMap { get; init; } = [];
     public IReadOnlyList<ErrorMapping> ErrorMap { get; init; } = [];
 
+    [JsonIgnore]
     public override ConnectorKind OperationKind => ConnectorKind.Api;
     /// <summary>
     /// The declared Outputs are returned unchanged, and ResponseMap entries add nothing to them.
     /// </summary>
+    [JsonIgnore]
     public override IEnumerable<ConnectorOutput> EffectiveOutputs => Outputs;
 }

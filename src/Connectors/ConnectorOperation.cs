@@ -60,11 +60,13 @@ public sealed record DbOperation : ConnectorOperation
     public required string CommandText { get; init; }
     public int? CacheTtlSec { get; init; } // null → placement default; 0 disables
 
+    [JsonIgnore]
     public override ConnectorKind OperationKind => ConnectorKind.Db;
 
     /// <summary>
     /// Declared outputs keep their order, and rowFound always comes last as a non-nullable bool.
     /// </summary>
+    [JsonIgnore]
     public override IEnumerable<ConnectorOutput> EffectiveOutputs =>
         Outputs.Concat([new ConnectorOutput(RowFoundOutput, FieldType.Bool, Nullable: false)]);
 }
