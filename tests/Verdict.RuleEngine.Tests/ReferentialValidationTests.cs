@@ -126,11 +126,10 @@ public sealed class ReferentialValidationTests
         Assert.Equal(["RS051 Error @a", "RS052 Error @b", "RS053 Error @d", "RS055 Error @c"], Show(report.Findings));
     }
 
-    [Theory]
-    [InlineData("loop@v1")]
-    public async Task ValidateAsync_RecursiveComposition_IsRS054OnTheTopLevelNode(string child)
+    [Fact]
+    public async Task ValidateAsync_RecursiveComposition_IsRS054OnTheTopLevelNode()
     {
-        var report = await ValidateAsync($"{Start("x")},{Sub("x", child, null, "p")},{Pass}");
+        var report = await ValidateAsync($"{Start("x")},{Sub("x", "loop@v1", null, "p")},{Pass}");
 
         Assert.Equal(["RS054 Error @x"], Show(report.Findings));
     }

@@ -139,11 +139,10 @@ public sealed class ValidationTests
             Show(report.Errors));
     }
 
-    [Theory]
-    [InlineData("\"2020-01-01\"", "5")]
-    public void Validate_BetweenBoundOfAnotherTypeThanTheValue_IsRS030(string low, string high)
+    [Fact]
+    public void Validate_BetweenLowBoundOfAnotherTypeThanTheValue_IsRS030()
     {
-        var report = Validate($"{Start("c")},{Cond("c", Op("between", F("amount"), L(low), L(high)), "p")},{Pass}");
+        var report = Validate($"{Start("c")},{Cond("c", Op("between", F("amount"), L("\"2020-01-01\""), L("5")), "p")},{Pass}");
 
         Assert.Equal(["RS030 Error @c"], Show(report.Errors));
     }
