@@ -443,7 +443,7 @@ public sealed class RulesetExecutor
                     }
                 }
             }
-            // If no case matches and there is no default, targets stay null.
+            // If no case matches and there is no default, targets stay null and the branch ends here.
             targets ??= sw.Default;
 
             var values = new JsonObject { [sw.Field] = redactedField.ToJson() };
@@ -457,7 +457,8 @@ public sealed class RulesetExecutor
             AddStep(sw.Id, sw.NodeType, "switch " + sw.Field,
                 redactedField.ToDisplayString() + " → " + expression,
                 values, null, null, Elapsed(t0));
-            await FollowAsync(targets, ct).ConfigureAwait(false);
+            if (targets is not null)
+                await FollowAsync(targets, ct).ConfigureAwait(false);
         }
 
         private void VisitOutcome(OutcomeNode o, long t0)

@@ -813,12 +813,12 @@ public sealed class RulesetValidator
                 // there, because the inner node ids belong to another document.
                 var nodeId = reportNodeId ?? sr.Id;
 
-                // A cycle is reported with its full chain. The case where the reference matches
-                // the current document's own id is skipped, because ValidateSubRuleset already
-                // reports direct self-reference.
+                // A cycle is reported with its full chain. The top-level document's reference to
+                // itself is skipped, because ValidateSubRuleset already reports direct
+                // self-reference there; a nested document's is reported here.
                 if (stack.Contains(ref_.Id, StringComparer.Ordinal))
                 {
-                    if (ref_.Id != doc.RulesetId)
+                    if (level > 0 || ref_.Id != doc.RulesetId)
                         Add(ValidationCodes.SubRulesetRecursion, ValidationSeverity.Error, nodeId,
                             $"Recursive composition: {string.Join(" → ", stack)} → {ref_.Id}.");
                     continue;

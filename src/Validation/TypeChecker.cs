@@ -214,8 +214,8 @@ public sealed class TypeChecker
                             $"Operand {i + 1} of 'between' is {bound.Describe()} but must be number or date."));
                     }
                 }
-                if (args[0].IsKnown && args[1].IsKnown &&
-                    args[0].Type == RuleValueType.Number != (args[1].Type == RuleValueType.Number))
+                if (args[0].IsKnown && args.Skip(1).Any(bound => bound.IsKnown &&
+                    args[0].Type == RuleValueType.Number != (bound.Type == RuleValueType.Number)))
                 {
                     findings.Add(Mismatch(nodeId,
                         $"'between' bounds ({args[1].Describe()}, {args[2].Describe()}) do not match the value type {args[0].Describe()}."));

@@ -107,6 +107,24 @@ public sealed class EngineTests
     }
 
     [Fact]
+    public async Task ValidateAndExecuteAsync_SwitchWithoutDefault_EndsTheBranchWhenNoCaseMatches()
+    {
+        var doc = Fixtures.Doc("""
+            {"type":"start","id":"s","inputs":["*"],"next":"sw"},
+            {"type":"switch","id":"sw","field":"country","cases":{"DE":"o"}},
+            {"type":"outcome","id":"o","outcome":"flag","reasonCode":"DE"}
+            """);
+        var (engine, _) = Engine(null, Fixtures.Record(doc, 1));
+
+        var report = engine.Validate(doc, Fixtures.Contract);
+        var result = await Execute(engine, VersionSelector.Pin(1));
+
+        Assert.True(report.IsValid);
+        Assert.Equal(ExecutionReasonCodes.NoOutcome, Assert.Single(result.FiredOutcomes).ReasonCode);
+        Assert.Equal(["s", "sw"], result.Trace.Steps.Select(s => s.NodeId));
+    }
+
+    [Fact]
     public async Task ExecuteAsync_InputBreaksContract_ThrowsBeforeRunningOrPersisting()
     {
         var (engine, store) = Engine(null, Fixtures.Record(Ends("V1"), 1));

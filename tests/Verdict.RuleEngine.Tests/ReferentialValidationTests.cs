@@ -62,7 +62,8 @@ public sealed class ReferentialValidationTests
             .Add(Fixtures.Record(Fixtures.Doc(Child(inputs: "\"total\""), id: "kid", contract: "k@v1")))
             .Add(Fixtures.Record(Fixtures.Doc(Child(), id: "pending"), state: RulesetState.Draft))
             .Add(Fixtures.Record(Fixtures.Doc(Child(next: "x", extra: Sub("x", "kid@v1", null, "p") + ","), id: "mid")))
-            .Add(Fixtures.Record(Fixtures.Doc(Child(next: "x", extra: Sub("x", "top@v1", null, "p") + ","), id: "loop")));
+            .Add(Fixtures.Record(Fixtures.Doc(Child(next: "x", extra: Sub("x", "top@v1", null, "p") + ","), id: "loop")))
+            .Add(Fixtures.Record(Fixtures.Doc(Child(next: "x", extra: Sub("x", "self@v1", null, "p") + ","), id: "self")));
         var options = new RuleEngineOptions { MaxSubRulesetDepth = maxDepth };
         return new DefaultRuleEngine(rulesets, contracts, connectors,
             new RulesetExecutor(connectors: new InMemoryConnectorRegistry(), options: options),
@@ -129,8 +130,8 @@ public sealed class ReferentialValidationTests
     [Fact]
     public async Task ValidateAsync_RecursiveComposition_IsRS054OnTheTopLevelNode()
     {
-        var report = await ValidateAsync($"{Start("x")},{Sub("x", "loop@v1", null, "p")},{Pass}");
+        var report = await ValidateAsync($"{Start("x")},{Sub("x", "loop@v1", null, "y")},{Sub("y", "self@v1", null, "p")},{Pass}");
 
-        Assert.Equal(["RS054 Error @x"], Show(report.Findings));
+        Assert.Equal(["RS054 Error @x", "RS054 Error @y"], Show(report.Findings));
     }
 }

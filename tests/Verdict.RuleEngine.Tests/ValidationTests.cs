@@ -140,11 +140,12 @@ public sealed class ValidationTests
     }
 
     [Fact]
-    public void Validate_BetweenLowBoundOfAnotherTypeThanTheValue_IsRS030()
+    public void Validate_BetweenBoundOfAnotherTypeThanTheValue_IsRS030()
     {
-        var report = Validate($"{Start("c")},{Cond("c", Op("between", F("amount"), L("\"2020-01-01\""), L("5")), "p")},{Pass}");
+        var report = Validate($"{Start("c")},{Cond("c", Op("between", F("amount"), L("\"2020-01-01\""), L("5")), "d")},"
+            + $"{Cond("d", Op("between", F("amount"), L("5"), L("\"2020-01-01\"")), "p")},{Pass}");
 
-        Assert.Equal(["RS030 Error @c"], Show(report.Errors));
+        Assert.Equal(["RS030 Error @c", "RS030 Error @d"], Show(report.Errors));
     }
 
     [Fact]

@@ -86,9 +86,9 @@ public static class ExpressionPrinter
         _ => 4, // comparison (non-associative)
     };
 
-    // A child binding at the same tier as its parent but on the right-operand side of a left-associative
-    // same-precedence operator (subtraction/division chains need mirrored grouping to re-parse to the same tree);
-    // and/or are associative, so they never wrap themselves.
+    // A child binding at the same tier as its parent but on the right-operand side of an arithmetic operator
+    // (+ - * / chains re-parse left-grouped, so a right-grouped child keeps its parentheses to re-parse to the
+    // same tree); and/or are associative, so they never wrap themselves.
     private static bool NeedsParens(Expression child, int parentPrecedence, bool rightOperand, ExpressionOperator? parentOp)
     {
         // Leaves and function calls never need parentheses: operands are atomic, and a call's own
@@ -106,11 +106,11 @@ public static class ExpressionPrinter
             return true;
         }
 
-        // Equal precedence only wraps on the right of Sub or Div. "a - (b - c)" keeps its
-        // grouping, while "(a - b) - c" prints as "a - b - c". And/Or pass rightOperand=true but
+        // Equal precedence only wraps on the right of an arithmetic operator. "a + (b - c)" keeps
+        // its grouping, while "(a + b) - c" prints as "a + b - c". And/Or pass rightOperand=true but
         // never match here, so they don't wrap.
         return childPrecedence == parentPrecedence && rightOperand
-               && parentOp is ExpressionOperator.Sub or ExpressionOperator.Div;
+               && parentOp is ExpressionOperator.Add or ExpressionOperator.Sub or ExpressionOperator.Mul or ExpressionOperator.Div;
     }
 
     private static void PrintCanonical(StringBuilder sb, Expression expr, int parentPrecedence, bool rightOperand, ExpressionOperator? parentOp = null)
@@ -163,7 +163,7 @@ public static class ExpressionPrinter
                 }
 
                 // This node's operator is passed down as parentOp, so NeedsParens can apply the
-                // Sub/Div right-operand rule to its children.
+                // arithmetic right-operand rule to its children.
                 PrintOperation(sb, operation, (b, child, prec, right) => PrintCanonical(b, child, prec, right, operation.Op));
 
                 if (wrap)
@@ -226,7 +226,7 @@ public static class ExpressionPrinter
 
                     // Only operands after the first are flagged as right operands. For And/Or this
                     // never causes wrapping, because NeedsParens limits same-tier wrapping to
-                    // Sub/Div.
+                    // arithmetic.
                     printChild(sb, op.Args[i], prec, i > 0);
                 }
 
@@ -235,8 +235,8 @@ public static class ExpressionPrinter
             default:
                 printChild(sb, op.Args[0], prec, false);
                 sb.Append(' ').Append(OperatorToken(op.Op)).Append(' ');
-                // The right operand is flagged so that a same-precedence Sub/Div child on this
-                // side gets parentheses.
+                // The right operand is flagged so that a same-precedence arithmetic child on
+                // this side gets parentheses.
                 printChild(sb, op.Args[1], prec, true);
                 break;
         }
