@@ -5,12 +5,12 @@ using Verdict.RuleEngine.Dsl;
 
 namespace Verdict.RuleEngine.Abstractions;
 
-/// <summary>A typed view over the inputs a ruleset may reference (Spec §6 F-6.1 #2, F-15). Used by the authoring
+/// <summary>A typed view over the inputs a ruleset may reference. Used by the authoring
 /// compiler (validate conditions/actions against it) and the engine (build the 'context' variable view).</summary>
 public sealed record ContractSchema(
     string Id, int Version, IReadOnlyDictionary<string, ContractField> Fields)
 {
-    /// <summary>Inherited platform field — present in every ruleset export contract (0507 spec §6.1).</summary>
+    /// <summary>Inherited platform field — present in every ruleset export contract.</summary>
     public const string ReferenceIdPath = "referenceId";
 
     public const int ReferenceIdMaxLength = 50;
@@ -50,12 +50,12 @@ public sealed record ContractSchema(
         return new ContractSchema(id, version, map);
     }
 
-    /// <summary>The stable <c>{id, version}</c> reference a ruleset pins to (0523 §14 / O2).</summary>
+    /// <summary>The stable <c>{id, version}</c> reference a ruleset pins to.</summary>
     public ContractRef Ref => new(Id, Version);
 
     public bool TryGetField(string path, out ContractField field) => Fields.TryGetValue(path, out field!);
 
-    /// <summary>Resolve a path or trailing-wildcard glob against this contract (0523 §6.2): <c>*</c>, an exact path, or
+    /// <summary>Resolve a path or trailing-wildcard glob against this contract: <c>*</c>, an exact path, or
     /// <c>prefix.*</c>.</summary>
     public IEnumerable<ContractField> Match(string pathOrGlob)
     {
@@ -72,7 +72,7 @@ public sealed record ContractSchema(
         return Fields.TryGetValue(pathOrGlob, out var f) ? [f] : [];
     }
 
-    /// <summary>True when <paramref name="path"/> is covered by the given declared inputs (exact path, <c>*</c>, or <c>prefix.*</c>) (0523 §6.2 I-2).</summary>
+    /// <summary>True when <paramref name="path"/> is covered by the given declared inputs (exact path, <c>*</c>, or <c>prefix.*</c>).</summary>
     public static bool IsCovered(string path, IEnumerable<string> inputs)
     {
         foreach (var i in inputs)
@@ -88,7 +88,7 @@ public sealed record ContractSchema(
     /// <summary>The portable export document (canonical member order = sorted paths).</summary>
     public string ToJson() => JsonSerializer.Serialize(ContractSchemaDocument.From(this), DslJson.Options);
 
-    /// <summary>Canonical bytes for the BundleHash (sorted paths, sorted keys) — deterministic & portable (I-7).</summary>
+    /// <summary>Canonical bytes for the BundleHash (sorted paths, sorted keys) — deterministic & portable.</summary>
     public string ToCanonicalJson() =>
         CanonicalJson.Serialize(JsonSerializer.SerializeToNode(ContractSchemaDocument.From(this), DslJson.Options)!);
 

@@ -3,12 +3,12 @@ using System;
 namespace Verdict.RuleEngine.Abstractions;
 
 /// <summary>
-/// `AddRuleEngine(options => …)` 配置。
+/// Settings for `AddRuleEngine(options => …)`.
 /// </summary>
 public sealed class RuleEngineOptions
 {
     /// <summary>
-    /// 允许的最深子集 ruleset 链。默认 3。
+    /// The deepest chain of sub-rulesets allowed. Default 3.
     /// </summary>
     public int MaxSubRulesetDepth { get; set; } = 3;
 
@@ -16,7 +16,7 @@ public sealed class RuleEngineOptions
 
     public TimeSpan MaxConnectorTimeout { get; set; } = TimeSpan.FromSeconds(30);
 
-    /// <summary>为 true 时强制执行“发布需要另一个人”。默认 true。</summary>
+    /// <summary>When true, enforces "publishing needs another person". Default true.</summary>
     public bool RequireFourEyesPublish { get; set; } = true;
 
     public int NodeBudget { get; set; } = 500;

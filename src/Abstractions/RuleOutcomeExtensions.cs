@@ -4,7 +4,7 @@ namespace Verdict.RuleEngine.Abstractions;
 
 /// <summary>
 /// Converts the parser-layer <see cref="OutcomeKind"/> (which includes a terminus marker) to the
-/// engine-layer <see cref="RuleOutcome"/> (which does not — 0507 spec §5.3.4).
+/// engine-layer <see cref="RuleOutcome"/> (which does not).
 /// </summary>
 public static class RuleOutcomeExtensions
 {

@@ -2,17 +2,17 @@ using System.Text.Json.Nodes;
 
 namespace Verdict.RuleEngine.Abstractions;
 
-/// <summary>Input to a Ruleset execution (0515 §5): selects a version (None = live-boundary/Published-only, the O2 wall),
+/// <summary>Input to a Ruleset execution: selects a version (Latest = live-boundary/Published-only),
 /// the validated JSON input, the mode, a correlation id, and the persisted redaction profile.</summary>
 public sealed record RulesetExecutionRequest
 {
     /// <summary>The Ruleset (workspace) to execute.</summary>
     public required string RulesetId { get; init; }
 
-    /// <summary>Which materialized version to run; <see cref="VersionSelector.None"/> is Published-only (O2).</summary>
+    /// <summary>Which materialized version to run; <see cref="VersionSelector.Latest"/> is Published-only.</summary>
     public required VersionSelector Version { get; init; }
 
-    /// <summary>The input, already classified by <c>IJsonInputValidator</c> (0515 §6B); governed rules read it as Context + pinned schema.</summary>
+    /// <summary>The input, already classified by <c>IJsonInputValidator</c>; governed rules read it as Context + pinned schema.</summary>
     public required JsonObject Input { get; init; }
 
     /// <summary>
@@ -22,12 +22,12 @@ public sealed record RulesetExecutionRequest
     /// </summary>
     public required ExecutionMode Mode { get; init; }
 
-    /// <summary>The linkable owner key (the Change's <c>ticket_id</c>) stamped on every exported record (0523 §11.4); null = orphan.</summary>
+    /// <summary>The linkable owner key (the Change's <c>ticket_id</c>) stamped on every exported record; null = orphan.</summary>
     public string? CorrelationId { get; init; }
 
-    /// <summary>The persisted-and-applied-server-side redaction profile (0515 §6A); null when not set.</summary>
+    /// <summary>The persisted-and-applied-server-side redaction profile; null when not set.</summary>
     public RedactionProfile? Redaction { get; init; }
 
-    /// <summary>The api_key label (preferred) or key id — used by the license Monitor governor; controller knows it (0516 §12.3).</summary>
+    /// <summary>The api_key label (preferred) or key id — used by the license Monitor governor; controller knows it.</summary>
     public string? Actor { get; init; }
 }

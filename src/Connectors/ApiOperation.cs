@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 
 namespace Verdict.RuleEngine.Connectors;
 
-/// <summary>Kimlik doğrulama ayarları; sırlar asla düz metin taşımaz — <see cref="Secret"/> ortam değişkeni ADIDIR.</summary>
+/// <summary>Authentication settings; secrets never travel as plain text — <see cref="Secret"/> is the NAME of an environment variable.</summary>
 public sealed record ApiAuthConfig
 {
     public ApiAuthType Type { get; init; } = ApiAuthType.None;
@@ -15,13 +15,13 @@ public sealed record ApiAuthConfig
     public string? Scope { get; init; }
 }
 
-/// <summary>Yeniden deneme politikası.</summary>
+/// <summary>Retry policy.</summary>
 public sealed record RetryPolicy(int Count, int BackoffMs);
 
-/// <summary>Devre kesici politikası.</summary>
+/// <summary>Circuit breaker policy.</summary>
 public sealed record CircuitBreakerPolicy(int Failures, int WindowSec, int OpenSec);
 
-/// <summary>Yanıt haritalama: çıktı adı ve JSON alan yolu.</summary>
+/// <summary>Response mapping: the output name and its JSON field path.</summary>
 public sealed record ResponseMapping(string Output, string Path);
 
 /// <summary>
@@ -36,11 +36,11 @@ public sealed class ErrorActionJsonConverter()
         [ErrorAction.Flag] = "Flag",
     });
 
-/// <summary>Hata eşlemesi: durum kodu <see cref="WhenStatus"/> ile yoklamalı <see cref="WhenPath"/> eşleşince <see cref="Then"/> sonuç atanır.</summary>
+/// <summary>Error mapping: when the status code matches <see cref="WhenStatus"/> and the probed <see cref="WhenPath"/> matches, the <see cref="Then"/> result applies.</summary>
 public sealed record ErrorMapping(ErrorAction Then, int? WhenStatus = null, string? WhenPath = null);
 
 /// <summary>
-/// API operasyonu: HTTP/REST.
+/// API operation: HTTP/REST.
 /// </summary>
 public sealed record ApiOperation : ConnectorOperation
 {

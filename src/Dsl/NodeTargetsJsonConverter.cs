@@ -6,7 +6,7 @@ using System.Text.Json.Serialization;
 namespace Verdict.RuleEngine.Dsl;
 
 /// <summary>
-/// Reads/writes the connection <c>from</c> endpoint (a single node ref or an array of refs).
+/// Reads/writes a node's targets (a single node ref or an array of refs).
 /// </summary>
 public sealed class NodeTargetsJsonConverter : JsonConverter<NodeTargets>
 {

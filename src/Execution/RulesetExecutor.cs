@@ -18,7 +18,7 @@ namespace Verdict.RuleEngine.Execution;
 /// </summary>
 /// <remarks>
 /// <para>
-/// <c>set</c> and <c>score</c> nodes mutate the shared variable and accumulator bags;
+/// <c>setVariable</c> and <c>score</c> nodes mutate the shared variable and accumulator bags;
 /// <c>condition</c> follows either its true or its false targets; <c>switch</c> follows the first
 /// case whose <c>when</c> key string-equals the field value; <c>connectorCheck</c>
 /// delegates to the configured connector; <c>subRuleset</c> executes a child

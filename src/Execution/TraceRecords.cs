@@ -5,9 +5,9 @@ namespace Verdict.RuleEngine.Execution;
 
 /// <summary>
 /// Immutable decision snapshot. Captures the inputs and contract that were used to evaluate a
-/// decision so the same call can be re-run later (admin UI "what-if" replay, CI fixture
-/// verification ). The Document is the policy with <c>{ "$ref": ... }</c> nodes inlined
-/// (DESIGN §6.2 / §6.3); references are resolved at <c>Freeze</c> time and the snapshot never
+/// decision so the same call can be re-run later (admin UI "what-if" replay, CI fixture
+/// verification). The Document is the policy with <c>{ "$ref": ... }</c> nodes inlined;
+/// references are resolved at <c>Freeze</c> time and the snapshot never
 /// reaches back into the artifact registry afterwards.
 /// </summary>
 public sealed record DecisionSnapshot(
@@ -20,8 +20,8 @@ public sealed record DecisionSnapshot(
 
 /// <summary>
 /// One step of the evaluation. The ordered list is the admin UI's left timeline and the source for
-/// the why-not panel (R-12, §8.1). Trace steps are immutable and JSON-serializable so they can be
-/// stored alongside the decision without conversion.
+/// the why-not panel. Trace steps are immutable and JSON-serializable so they can be
+/// stored alongside the decision without conversion.
 /// </summary>
 public sealed record TraceStep(
     string NodeId,
@@ -43,7 +43,7 @@ public sealed record TraceStep(
 /// One of <c>"ok"</c>, <c>"error"</c> (terminal or transport failure, <c>Error</c> populated),
 /// <c>"skipped"</c> (<c>onError: "skip"</c>, <c>Error</c> populated), or <c>"fallback"</c>
 /// (<c>onError: "useFallback"</c>, <c>Error</c> populated and <c>ResponseSummary</c> holds the
-/// fallback value). FR-2.6.1. <c>attempts</c> in <see cref="Attempts"/> counts the total
+/// fallback value). <c>attempts</c> in <see cref="Attempts"/> counts the total
 /// connector invocations including retries.
 /// </param>
 public sealed record ConnectorTraceInfo(

@@ -6,7 +6,7 @@ using System.Text.Json.Nodes;
 namespace Verdict.RuleEngine.Execution.Expressions;
 
 /// <summary>
-/// Snapshot path resolver aligned with <c>expression-language.md</c> §4.
+/// Snapshot path resolver aligned with <c>expression-language.md</c>.
 /// </summary>
 public sealed class EvaluationScope
 {

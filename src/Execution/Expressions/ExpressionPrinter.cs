@@ -9,7 +9,7 @@ namespace Verdict.RuleEngine.Execution.Expressions;
 ///
 /// <list type="bullet">
 ///   <item><description><b>Canonical</b> (<see cref="Print"/>) — the value-free rule expression, byte-deterministic.
-///     It is the rule hash's substrate and the <c>expressionCanonical</c> a trace / replay step carries. Minimal
+///     It is the rule hash's substrate and the <c>ExpressionText</c> a trace / replay step carries. Minimal
 ///     parentheses: precedence + right-operand associativity for the fixed grammar. Literals via the canonical JSON
 ///     serializer.</description></item>
 ///   <item><description><b>Resolved</b> (<see cref="PrintResolved"/>) — re-derives the canonical tree from the

@@ -3,7 +3,7 @@ namespace Verdict.RuleEngine.Execution.Expressions;
 /// <summary>
 /// Describes the arity and operand types for an expression function (<c>abs(x)</c>,
 /// <c>max(a, b)</c>, variadic <c>concat(...)</c>, etc.). The compiler uses this to accept or
-/// reject <see cref="ExpressionNodeKind.FunctionCall"/> nodes whose name resolves to one of the
+/// reject <see cref="Dsl.ExpressionKind.Function"/> nodes whose name resolves to one of the
 /// engine-registered functions, and to pin the static type of the result for downstream binary
 /// and conditional operators.
 /// </summary>

@@ -32,7 +32,7 @@ public sealed class FunctionContext
 /// </summary>
 public interface IExpressionFunction
 {
-    /// <summary>The callable signature; its <see cref="FunctionSignature.ArgTypes"/> are the declared types.</summary>
+    /// <summary>The callable signature; its <see cref="FunctionSignature.ParameterTypes"/> are the declared types.</summary>
     FunctionSignature Signature { get; }
 
     /// <summary>Invokes the function with already-evaluated, already arity/type-checked arguments.</summary>
