@@ -80,7 +80,7 @@ public sealed class RulesetExecutor
         var (outcome, hard) = Aggregate(run.Fired);
         if (run.Fired.Count == 0)
         {
-            run.Fired.Add(new FiredOutcome("(engine)", RuleOutcome.Flag, false, "NO_OUTCOME",
+            run.Fired.Add(new FiredOutcome("(engine)", RuleOutcome.Flag, false, ExecutionReasonCodes.NoOutcome,
                 "Execution finished without reaching an outcome node.", OutcomeSeverity.Warning));
             warnings.Add("No outcome node was reached; the engine forced a FLAG.");
             outcome = RuleOutcome.Flag;
@@ -271,7 +271,7 @@ public sealed class RulesetExecutor
             {
                 AddStep("(start)", "start", expressionText: null,
                     "error: no single start node", null, null, null, 0);
-                Abort("(start)", "EVALUATION_ERROR", "The document has no single start node.");
+                Abort("(start)", ExecutionReasonCodes.EvaluationError, "The document has no single start node.");
                 return;
             }
 
@@ -302,7 +302,7 @@ public sealed class RulesetExecutor
                 AddStep(id, "engine", null,
                     $"error: node budget {_control.Limit} exceeded", null, null, null, 0);
                 Warn($"Node budget ({_control.Limit}) exceeded at '{_idPrefix}{id}'; execution aborted.");
-                Abort(id, "NODE_BUDGET_EXCEEDED",
+                Abort(id, ExecutionReasonCodes.NodeBudgetExceeded,
                     "Node budget of " + _control.Limit.ToString(CultureInfo.InvariantCulture)
                     + " visited nodes exceeded at '" + id + "'.");
                 return;
@@ -316,7 +316,7 @@ public sealed class RulesetExecutor
             {
                 AddStep(id, "engine", null,
                     "error: unknown node '" + id + "'", null, null, null, 0);
-                Abort(id, "UNKNOWN_NODE", "Node '" + id + "' does not exist.");
+                Abort(id, ExecutionReasonCodes.UnknownNode, "Node '" + id + "' does not exist.");
                 return;
             }
 
@@ -395,7 +395,7 @@ public sealed class RulesetExecutor
                 default:
                     AddStep(node.Id, node.NodeType, null,
                         "error: unsupported node type", null, null, null, Elapsed(t0));
-                    Abort(node.Id, "EVALUATION_ERROR", "Unsupported node type '" + node.NodeType + "'.");
+                    Abort(node.Id, ExecutionReasonCodes.EvaluationError, "Unsupported node type '" + node.NodeType + "'.");
                     break;
             }
         }
@@ -605,7 +605,7 @@ public sealed class RulesetExecutor
                 // is followed anyway.
                 if (result.ForceFlag)
                 {
-                    Fire(cc.Id, RuleOutcome.Flag, false, "CONNECTOR_FLAG",
+                    Fire(cc.Id, RuleOutcome.Flag, false, ExecutionReasonCodes.ConnectorFlag,
                         $"Connector {cc.ConnectorRef}/{cc.Operation} requested manual review.", OutcomeSeverity.Warning);
                     Warn($"{_idPrefix}{cc.Id}: connector requested a FLAG.");
                 }
@@ -626,7 +626,7 @@ public sealed class RulesetExecutor
                     // the OutputAs fields resolve against whatever the connector returned, even an
                     // empty object.
                     Scope.SetOutput(cc.OutputAs, result.Outputs);
-                    Fire(cc.Id, RuleOutcome.Fail, false, "CONNECTOR_ERROR",
+                    Fire(cc.Id, RuleOutcome.Fail, false, ExecutionReasonCodes.ConnectorError,
                         $"Connector {cc.ConnectorRef}/{cc.Operation} failed: {error}", OutcomeSeverity.Critical);
                     break;
 
@@ -639,7 +639,7 @@ public sealed class RulesetExecutor
 
                 default:
                     Scope.SetOutput(cc.OutputAs, result.Outputs);
-                    Fire(cc.Id, RuleOutcome.Flag, false, "CONNECTOR_ERROR",
+                    Fire(cc.Id, RuleOutcome.Flag, false, ExecutionReasonCodes.ConnectorError,
                         $"Connector {cc.ConnectorRef}/{cc.Operation} failed: {error}", OutcomeSeverity.Warning);
                     break;
             }
@@ -660,7 +660,7 @@ public sealed class RulesetExecutor
             // ---- 1. resolve the exact immutable child revision -------------
             if (!RulesetRef.TryParse(sr.RulesetRef, out var rulesetRef))
             {
-                SubRulesetFailed(sr, t0, expressionText, "SUB_RULESET_ERROR",
+                SubRulesetFailed(sr, t0, expressionText, ExecutionReasonCodes.SubRulesetError,
                     $"rulesetRef '{sr.RulesetRef}' is not of the form id@vN.");
                 return;
             }
@@ -668,14 +668,14 @@ public sealed class RulesetExecutor
             // levels of sub-rulesets and the third is refused.
             if (_depth + 1 > _owner._options.MaxSubRulesetDepth)
             {
-                SubRulesetFailed(sr, t0, expressionText, "SUB_RULESET_DEPTH_EXCEEDED",
+                SubRulesetFailed(sr, t0, expressionText, ExecutionReasonCodes.SubRulesetDepthExceeded,
                     $"Sub-ruleset depth {_depth + 1} exceeds MaxSubRulesetDepth={_owner._options.MaxSubRulesetDepth}.");
                 return;
             }
             var record = await _plan.SubRulesets.ResolveAsync(rulesetRef, _plan.Mode, ct).ConfigureAwait(false);
             if (record is null)
             {
-                SubRulesetFailed(sr, t0, expressionText, "SUB_RULESET_ERROR",
+                SubRulesetFailed(sr, t0, expressionText, ExecutionReasonCodes.SubRulesetError,
                     $"Sub-ruleset {rulesetRef} is not available for {_plan.Mode} execution.");
                 return;
             }
@@ -700,10 +700,10 @@ public sealed class RulesetExecutor
                 // With an explicit input map, referenceId is carried over from the parent unless
                 // the map sets it; a cloned node is needed because a JsonNode can have only one
                 // parent.
-                if (!input.ContainsKey("referenceId")
-                    && Scope.Input.TryGetPropertyValue("referenceId", out var referenceId))
+                if (!input.ContainsKey(ContractSchema.ReferenceIdPath)
+                    && Scope.Input.TryGetPropertyValue(ContractSchema.ReferenceIdPath, out var referenceId))
                 {
-                    input["referenceId"] = referenceId?.DeepClone();
+                    input[ContractSchema.ReferenceIdPath] = referenceId?.DeepClone();
                 }
             }
 
@@ -795,7 +795,7 @@ public sealed class RulesetExecutor
             // outcomes appear only in the output object.
             if (hard)
             {
-                Fire(sr.Id, RuleOutcome.Fail, true, "SUB_RULESET_HARD_FAIL",
+                Fire(sr.Id, RuleOutcome.Fail, true, ExecutionReasonCodes.SubRulesetHardFail,
                     $"Sub-ruleset {rulesetRef} hard-failed ({string.Join(", ", nested.Fired.Where(f => f.Hard && f.Outcome == RuleOutcome.Fail).Select(f => f.ReasonCode))}).",
                     OutcomeSeverity.Critical);
             }
@@ -870,7 +870,7 @@ public sealed class RulesetExecutor
             AddStep(node.Id, node.NodeType, expressionText,
                 "error: " + message, null, null, null, Elapsed(t0));
             Warn(_idPrefix + node.Id + ": evaluation error: " + message);
-            Abort(node.Id, "EVALUATION_ERROR", "Evaluation error in node '" + node.Id + "': " + message);
+            Abort(node.Id, ExecutionReasonCodes.EvaluationError, "Evaluation error in node '" + node.Id + "': " + message);
         }
 
         private void Abort(string nodeId, string reasonCode, string message)

@@ -191,7 +191,7 @@ public sealed class RulesetValidator
             var dot = path.IndexOf('.', StringComparison.Ordinal);
             var head = dot < 0 ? path : path[..dot];
 
-            if (string.Equals(head, "vars", StringComparison.Ordinal))
+            if (string.Equals(head, EvaluationScope.VarsPrefix, StringComparison.Ordinal))
             {
                 if (dot < 0)
                     return TypeResolution.Fail(ValidationCodes.UnknownField, "'vars' must be followed by a variable name.");
@@ -207,7 +207,7 @@ public sealed class RulesetValidator
                     ? vt : StaticType.Unknown);
             }
 
-            if (string.Equals(head, "accumulators", StringComparison.Ordinal))
+            if (string.Equals(head, EvaluationScope.AccumulatorsPrefix, StringComparison.Ordinal))
                 return TypeResolution.Ok(StaticType.Known(RuleValueType.Number));
 
             // Declared roots are checked before the contract. An output named like a contract root
@@ -658,7 +658,7 @@ public sealed class RulesetValidator
                     {
                         // referenceId is exempt from the mapping requirement. Nullable fields are
                         // also exempt.
-                        if (!f.Nullable && !string.Equals(f.Path, "referenceId", StringComparison.Ordinal)
+                        if (!f.Nullable && !string.Equals(f.Path, ContractSchema.ReferenceIdPath, StringComparison.Ordinal)
                             && !inputTypes.ContainsKey(f.Path))
                             Add(ValidationCodes.SubRulesetInputType, ValidationSeverity.Error, sr.Id,
                                 $"Sub-ruleset {ref_} requires input '{f.Path}' which inputMap does not provide.");
@@ -669,7 +669,7 @@ public sealed class RulesetValidator
         {
             if (string.IsNullOrEmpty(name)) return;
             // "accumulators" and "vars" are reserved roots of the scope.
-            if (name is "vars" or "accumulators" ||
+            if (name is EvaluationScope.VarsPrefix or EvaluationScope.AccumulatorsPrefix ||
                 _contract.Fields.Keys.Any(k => k.StartsWith(name + ".", StringComparison.Ordinal) || k == name))
                 Add(ValidationCodes.ScopeShadowing, ValidationSeverity.Warning, nodeId,
                     $"{what} '{name}' shadows a contract root or reserved prefix; fields under it become unreachable.");

@@ -86,7 +86,7 @@ public sealed class TypeChecker
         // The scope may supply its own code and message, for example to tell a forbidden path from
         // a missing one; RS020 is the fallback.
         findings.Add(new ValidationFinding(
-            resolution.Code ?? "RS020",
+            resolution.Code ?? ValidationCodes.UnknownField,
             ValidationSeverity.Error,
             nodeId,
             resolution.Message ?? $"Unknown field '{path}'."));
@@ -119,7 +119,7 @@ public sealed class TypeChecker
 
         if (!_functions.TryGet(fn.Name, out var function))
         {
-            findings.Add(new ValidationFinding("RS032",
+            findings.Add(new ValidationFinding(ValidationCodes.UnknownFunction,
                 ValidationSeverity.Error, nodeId, $"Unknown function '{fn.Name}'."));
             return StaticType.Unknown;
         }
@@ -136,7 +136,7 @@ public sealed class TypeChecker
                 : signature.MinArgs == signature.MaxArgs
                     ? $"{signature.MinArgs}"
                     : $"{signature.MinArgs}..{signature.MaxArgs}";
-            findings.Add(new ValidationFinding("RS033",
+            findings.Add(new ValidationFinding(ValidationCodes.FunctionArity,
                 ValidationSeverity.Error, nodeId,
                 $"Function '{fn.Name}' expects {expected} argument(s) but got {fn.Args.Count}."));
         }
@@ -160,7 +160,7 @@ public sealed class TypeChecker
             if (!allowedTypes.Contains(args[i].Type!.Value) &&
                 !(allowedTypes.Contains(RuleValueType.Date) && args[i].Type == RuleValueType.String))
             {
-                findings.Add(new ValidationFinding("RS034",
+                findings.Add(new ValidationFinding(ValidationCodes.FunctionArgumentType,
                     ValidationSeverity.Error, nodeId,
                     $"Argument {i + 1} of '{fn.Name}' is {args[i].Describe()} but must be " +
                     $"{string.Join(" or ", allowedTypes.Select(a => a.ToString().ToLowerInvariant()))}."));
@@ -264,7 +264,7 @@ public sealed class TypeChecker
         // comes from a comparison such as x == null.
         if (l.IsNullLiteral || r.IsNullLiteral)
         {
-            findings.Add(new ValidationFinding("RS073",
+            findings.Add(new ValidationFinding(ValidationCodes.CoercibleComparison,
                 ValidationSeverity.Warning, nodeId,
                 $"Comparison '{token}' against a null literal is always false; use is_null / is_not_null."));
             return;
@@ -300,7 +300,7 @@ public sealed class TypeChecker
             }
             if (stringSide is not null)
             {
-                findings.Add(new ValidationFinding("RS073",
+                findings.Add(new ValidationFinding(ValidationCodes.CoercibleComparison,
                     ValidationSeverity.Warning, nodeId,
                     $"'{token}' compares a date with a string that is parsed at runtime; " +
                     "a non-ISO value will fail evaluation."));
@@ -313,7 +313,7 @@ public sealed class TypeChecker
         if ((l.Type == RuleValueType.Date && r.Type == RuleValueType.String) ||
             (r.Type == RuleValueType.Date && l.Type == RuleValueType.String))
         {
-            findings.Add(new ValidationFinding("RS073",
+            findings.Add(new ValidationFinding(ValidationCodes.CoercibleComparison,
                 ValidationSeverity.Warning, nodeId,
                 $"'{token}' compares a date with a string that is parsed at runtime; " +
                 "a non-ISO value will fail evaluation."));
@@ -349,7 +349,7 @@ public sealed class TypeChecker
         var text = jsonText.GetValue<string>();
         if (Array.IndexOf(fieldType.AllowedValues, text) < 0)
         {
-            findings.Add(new ValidationFinding("RS077",
+            findings.Add(new ValidationFinding(ValidationCodes.LiteralNotAllowed,
                 ValidationSeverity.Warning, nodeId,
                 $"'{text}' is not an allowed value of {ExpressionPrinter.Print(fieldSide)} " +
                 $"({string.Join(", ", fieldType.AllowedValues)})."));
@@ -363,7 +363,7 @@ public sealed class TypeChecker
         // run after this error.
         if (r.IsKnown && r.Type != RuleValueType.Array)
         {
-            findings.Add(new ValidationFinding("RS031",
+            findings.Add(new ValidationFinding(ValidationCodes.MembershipRightNotArray,
                 ValidationSeverity.Error, nodeId,
                 $"Right operand of '{token}' must be an array but is {r.Describe()}."));
             return;
@@ -397,7 +397,7 @@ public sealed class TypeChecker
                     if (element is JsonValue ev && ev.GetValueKind() == JsonValueKind.String &&
                         Array.IndexOf(l.AllowedValues, ev.GetValue<string>()) < 0)
                     {
-                        findings.Add(new ValidationFinding("RS077",
+                        findings.Add(new ValidationFinding(ValidationCodes.LiteralNotAllowed,
                             ValidationSeverity.Warning, nodeId,
                             $"'{ev.GetValue<string>()}' is not an allowed value of " +
                             $"{ExpressionPrinter.Print(op.Args[0])} ({string.Join(", ", l.AllowedValues)})."));
@@ -440,12 +440,12 @@ public sealed class TypeChecker
             }
             catch (Exception ex) when (ex is ArgumentException or NotSupportedException)
             {
-                findings.Add(new ValidationFinding("RS035",
+                findings.Add(new ValidationFinding(ValidationCodes.InvalidRegex,
                     ValidationSeverity.Error, nodeId, $"Regex '{pattern}' is invalid: {ex.Message}"));
             }
         }
     }
 
     private static ValidationFinding Mismatch(string nodeId, string message)
-        => new("RS030", ValidationSeverity.Error, nodeId, message);
+        => new(ValidationCodes.TypeMismatch, ValidationSeverity.Error, nodeId, message);
 }

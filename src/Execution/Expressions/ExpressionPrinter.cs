@@ -128,11 +128,11 @@ public static class ExpressionPrinter
                 break;
 
             case VariableOperand variable:
-                sb.Append("vars").Append('.').Append(variable.Name);
+                sb.Append(EvaluationScope.VarsPrefix).Append('.').Append(variable.Name);
                 break;
 
             case AccumulatorOperand accumulator:
-                sb.Append("accumulators").Append('.').Append(accumulator.Name);
+                sb.Append(EvaluationScope.AccumulatorsPrefix).Append('.').Append(accumulator.Name);
                 break;
 
             case FunctionCall functionCall:
@@ -265,11 +265,11 @@ public static class ExpressionPrinter
                 break;
 
             case VariableOperand variable:
-                sb.Append("vars").Append('.').Append(variable.Name).Append('=').Append(r.Value.ToDisplayString());
+                sb.Append(EvaluationScope.VarsPrefix).Append('.').Append(variable.Name).Append('=').Append(r.Value.ToDisplayString());
                 break;
 
             case AccumulatorOperand accumulator:
-                sb.Append("accumulators").Append('.').Append(accumulator.Name).Append('=').Append(r.Value.ToDisplayString());
+                sb.Append(EvaluationScope.AccumulatorsPrefix).Append('.').Append(accumulator.Name).Append('=').Append(r.Value.ToDisplayString());
                 break;
 
             case FunctionCall functionCall:
